@@ -1,6 +1,6 @@
 namespace Calmezo.Connector
 {
-    using Calmezo.Connector.Autoupdate;
+    using Calmezo.Connector.AutoUpdate;
     using Calmezo.Connector.MainApp.IPC;
     using Calmezo.Connector.Properties;
     using System;
@@ -167,7 +167,7 @@ namespace Calmezo.Connector
         }
         private string GetNewestMainAppExeFilePath()
         {
-            System.Version newestInstalledVersion = VersionHelper.FindNewestInstalledVersion();
+            System.Version newestInstalledVersion = new UpdateInstaller().FindNewestInstalledVersion();
             if (Check.IsNull<System.Version>(newestInstalledVersion))
             {
                 Program.Default.Log.Warn((object)"No installed version found.");
@@ -202,7 +202,7 @@ namespace Calmezo.Connector
         private string GetMainAppExeFilePath(System.Version version)
         {
             Check.ThrowIfArgIsNull<System.Version>(version, "version");
-            string applicationRootDirectory = InstallationDirectory.GetApplicationRootDirectory();
+            string applicationRootDirectory = Program.Default.GetApplicationRootDirectory();
             if (string.IsNullOrWhiteSpace(applicationRootDirectory))
             {
                 return null;
@@ -216,7 +216,7 @@ namespace Calmezo.Connector
         private string GetAppWatcherExeFilePath(System.Version version)
         {
             Check.ThrowIfArgIsNull<System.Version>(version, "version");
-            string applicationRootDirectory = InstallationDirectory.GetApplicationRootDirectory();
+            string applicationRootDirectory = Program.Default.GetApplicationRootDirectory();
             if (string.IsNullOrWhiteSpace(applicationRootDirectory))
             {
                 return null;

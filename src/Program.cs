@@ -53,6 +53,14 @@ namespace Calmezo.Connector
             return directoryName;
         }
 
+        /// <summary>
+        /// The folder above the watcher's own folder: it holds the v_&lt;version&gt; folders.
+        /// </summary>
+        public string GetApplicationRootDirectory()
+        {
+            return Path.GetDirectoryName(this.GetStartDirPath());
+        }
+
         private static void InitializeLoging()
         {
             Type type = typeof(RestRollbarAppender);

@@ -16,5 +16,14 @@ namespace Calmezo.Connector.Properties
                 return defaultInstance;
             }
         }
+
+        [ApplicationScopedSetting, DefaultSettingValue("https://store.example/")]
+        public string PlatformAddress
+        {
+            get
+            {
+                return (string) this["PlatformAddress"];
+            }
+        }
     }
 }

@@ -23,7 +23,7 @@ namespace Calmezo.Connector.AutoUpdate
     {
       return new ApiClient
       {
-        PlatformAddress = "https://store.example/",
+        PlatformAddress = Properties.Settings.Default.PlatformAddress,
         ApiName = "Package/Connector"
       };
     }
