@@ -1,6 +1,8 @@
 namespace Calmezo.Connector
 {
     using global::log4net;
+    using Calmezo.Connector.AutoUpdate;
+    using Calmezo.Connector.IO;
     using Calmezo.Connector.log4net.RestRollbar;
     using Calmezo.Connector.RestRollbar;
     using System;
@@ -70,9 +72,14 @@ namespace Calmezo.Connector
 
         private int Run(string[] args)
         {
-            Task<int> task = this.WatchOrStartMainApp(args);
-            int result = task.Result;
-            return result;
+            using (AutoUpdateManager autoUpdate = new AutoUpdateManager())
+            {
+                autoUpdate.Installer.DownloadDirectoryPath = IOHelper.GetTempPath("Calmezo.Connector", "Download");
+                Task.Run(() => autoUpdate.FeedDownloader.RequestCheckForUpdate());
+                Task<int> task = this.WatchOrStartMainApp(args);
+                int result = task.Result;
+                return result;
+            }
         }
 
         private Task<int> WatchOrStartMainApp(string[] args)
