@@ -13,10 +13,12 @@ namespace Calmezo.Connector.Tests
         public void StartsOwnVersionsMainApplicationWithArgumentsAndEndsWithItsExitCode()
         {
             using (var install = new Install())
-            using (var watcher = install.StartWatcher("/runSeconds=1", "/name=a b"))
+            using (var watcher = install.StartWatcher("/runSeconds=3", "/name=a b"))
             {
                 Assert.Equal(0, watcher.WaitForExit());
-                Assert.Contains(Install.StartedLine(install.CurrentDir) + "/runSeconds=1 /name=a b /appWatcherPid=", watcher.Output);
+                Assert.Contains(Install.StartedLine(install.CurrentDir) + "/runSeconds=3 /name=a b /appWatcherPid=", watcher.Output);
+                // The failed feed check went as an error to an unreachable Rollbar endpoint without harm.
+                Assert.Contains(" ERROR Calmezo.Connector.Program - System.Net.WebException", watcher.Output);
             }
         }
 
