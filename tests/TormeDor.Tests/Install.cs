@@ -9,6 +9,8 @@ namespace Calmezo.Connector.Tests
     /// <summary>
     /// A temporary install root with v_0.1.17.0 holding TormeDor.exe (built here) and the stand-in main application.
     /// The config points the update platform and Rollbar at a closed port, or at the stand-in server.
+    /// Tests let the main application run 3 s or more, so that the watcher's feed check at start has ended
+    /// when the watcher ends: Mono can hang at exit while that check closes its socket.
     /// </summary>
     internal sealed class Install : IDisposable
     {

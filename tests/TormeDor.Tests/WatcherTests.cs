@@ -45,7 +45,7 @@ namespace Calmezo.Connector.Tests
             using (var install = new Install())
             {
                 string newestDir = install.AddVersion("0.1.18.0");
-                using (var watcher = install.StartWatcher("/runSeconds=1", "/exitCode=" + exitCode))
+                using (var watcher = install.StartWatcher("/runSeconds=3", "/exitCode=" + exitCode))
                 {
                     Assert.Equal(0, watcher.WaitForExit());
                     Assert.Contains(Install.StartedLine(newestDir), watcher.Output);
@@ -64,10 +64,10 @@ namespace Calmezo.Connector.Tests
                 endedPid = ended.Id;
             }
             using (var install = new Install())
-            using (var watcher = install.StartWatcher("/mainAppPid=" + endedPid, "/runSeconds=1"))
+            using (var watcher = install.StartWatcher("/mainAppPid=" + endedPid, "/runSeconds=3"))
             {
                 Assert.Equal(0, watcher.WaitForExit());
-                Assert.Contains(Install.StartedLine(install.CurrentDir) + "/runSeconds=1 /appWatcherPid=", watcher.Output);
+                Assert.Contains(Install.StartedLine(install.CurrentDir) + "/runSeconds=3 /appWatcherPid=", watcher.Output);
             }
         }
 
