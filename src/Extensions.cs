@@ -13,7 +13,7 @@ namespace Calmezo.Connector
 
         public static string RemoveTrailingChars(this string text, params char[] chars)
         {
-            return Check.IsNull(text) ? null : text.TrimEnd(chars);
+            return text.TrimEnd(chars);
         }
 
         public static bool InvariantlyEquals(this string text, string other)
