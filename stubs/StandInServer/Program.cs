@@ -40,15 +40,16 @@ internal static class Program
         string path = request.Url.AbsolutePath.TrimEnd('/');
         Console.WriteLine("Stand-in got {0} {1}", request.HttpMethod, path);
         Match data = Regex.Match(path, "/Package/Connector/([^/]+)/Data$");
+        string zipPath = Path.Combine(packagesDir, data.Groups[1].Value + ".zip");
         if (path.EndsWith("/Package/Connector/Versions"))
         {
             var versions = Directory.GetFiles(packagesDir, "*.zip")
                 .Select(file => "{\"Version\":\"" + Path.GetFileNameWithoutExtension(file) + "\",\"ChangeLog\":\"\"}");
             Write(response, "application/json", Encoding.UTF8.GetBytes("[" + string.Join(",", versions) + "]"));
         }
-        else if (data.Success && File.Exists(Path.Combine(packagesDir, data.Groups[1].Value + ".zip")))
+        else if (data.Success && File.Exists(zipPath))
         {
-            Write(response, "application/zip", File.ReadAllBytes(Path.Combine(packagesDir, data.Groups[1].Value + ".zip")));
+            Write(response, "application/zip", File.ReadAllBytes(zipPath));
         }
         else if (request.HttpMethod == "POST" && path.EndsWith("/api/1/item"))
         {
