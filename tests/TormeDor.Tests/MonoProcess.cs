@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using Calmezo.Connector;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
