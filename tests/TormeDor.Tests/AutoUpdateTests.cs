@@ -75,5 +75,26 @@ namespace Calmezo.Connector.Tests
                 Assert.False(manager.Installer.IsRunning);
             }
         }
+
+        [Fact]
+        public void DownloadAfterStoppedOneStarts()
+        {
+            using (var install = new Install())
+            using (var manager = new AutoUpdateManager())
+            using (var ended = new SemaphoreSlim(0))
+            {
+                manager.Installer.ApplicationRootDirectoryPath = install.Root;
+                manager.Installer.DownloadDirectoryPath = Path.Combine(install.Root, "Download");
+                manager.Installer.DownloadStarted += (sender, e) => manager.StopTasks();
+                manager.Installer.DownloadEnded += (sender, e) => ended.Release();
+                manager.FeedDocument = new AppPackages { Packages = new[] { new AppPackage { Version = "0.1.18.0" } } };
+
+                Assert.True(manager.InstallNewestVersionIfCan());
+                Assert.True(ended.Wait(10000));
+                Assert.True(SpinWait.SpinUntil(() => !manager.Installer.IsRunning, 10000));
+                Assert.True(manager.InstallNewestVersionIfCan());
+                Assert.True(ended.Wait(10000));
+            }
+        }
     }
 }

@@ -27,7 +27,7 @@ namespace Calmezo.Connector.AutoUpdate
 
         protected readonly ReaderWriterLockSlim Locker = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
 
-        private readonly CancellationTokenSource workerCancellationSource = new CancellationTokenSource();
+        private CancellationTokenSource workerCancellationSource = new CancellationTokenSource();
         private Task worker;
         private string requestedVersion;
 
@@ -180,13 +180,15 @@ namespace Calmezo.Connector.AutoUpdate
 
         private Task DownloadAndInstallAsync(string sourceUrl)
         {
-            var ctoken = this.workerCancellationSource.Token;
+            var cancelSource = new CancellationTokenSource();
+            var ctoken = cancelSource.Token;
 
             var task = new Task(() => DownloadAndInstallWorker(ctoken), ctoken);
 
             X.CriticalAction(() =>
             {
                 Worker = task;
+                workerCancellationSource = cancelSource;
                 task.Start();
             });
             return task;
