@@ -1,9 +1,7 @@
 namespace Calmezo.Connector
 {
-    using Calmezo.Connector.Properties;
     using System;
     using System.Diagnostics;
-    using System.Runtime.CompilerServices;
     using System.Threading;
     using System.Timers;
 
@@ -53,10 +51,7 @@ namespace Calmezo.Connector
 
         public void Enable()
         {
-            if (this.IsEnabled)
-            {
-            }
-            else
+            if (!this.IsEnabled)
             {
                 this.watchTimer.Start();
             }
@@ -85,7 +80,7 @@ namespace Calmezo.Connector
         public void Watch(Process proc)
         {
             this.Process = proc;
-            if (Check.IsNull<Process>(proc))
+            if (Check.IsNull(proc))
             {
                 this.Disable();
             }
@@ -117,28 +112,18 @@ namespace Calmezo.Connector
 
         private void WatchTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            object obj2 = null;
             try
             {
-                bool lockTaken = false;
-                try
+                lock (this.syncRoot)
                 {
-                    Monitor.Enter(obj2 = this.syncRoot, ref lockTaken);
                     if (this.isRunningWatchTimerElapsedHandler)
                     {
                         return;
                     }
                     this.isRunningWatchTimerElapsedHandler = true;
                 }
-                finally
-                {
-                    if (lockTaken)
-                    {
-                        Monitor.Exit(obj2);
-                    }
-                }
                 Process process = this.Process;
-                if (Check.IsNull<Process>(process))
+                if (Check.IsNull(process))
                 {
                     this.Disable();
                 }
@@ -170,18 +155,9 @@ namespace Calmezo.Connector
             }
             finally
             {
-                bool lockTaken = false;
-                try
+                lock (this.syncRoot)
                 {
-                    Monitor.Enter(obj2 = this.syncRoot, ref lockTaken);
                     this.isRunningWatchTimerElapsedHandler = false;
-                }
-                finally
-                {
-                    if (lockTaken)
-                    {
-                        Monitor.Exit(obj2);
-                    }
                 }
             }
         }
