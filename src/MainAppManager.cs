@@ -2,22 +2,20 @@ namespace Calmezo.Connector
 {
     using Calmezo.Connector.AutoUpdate;
     using Calmezo.Connector.MainApp.IPC;
-    using Calmezo.Connector.Properties;
     using System;
     using System.Diagnostics;
     using System.IO;
-    using System.Runtime.CompilerServices;
     using System.Threading.Tasks;
 
     public class MainAppManager
     {
         public Task<int> WatchOrStartMainAppAsync(string[] args)
         {
-            return Task.Run<int>(() => {
-                int? num = this.TryWatchMainApp(args);
-                if (num.HasValue)
+            return Task.Run(() => {
+                int? exitCode = this.TryWatchMainApp(args);
+                if (exitCode.HasValue)
                 {
-                    return num.Value;
+                    return exitCode.Value;
                 }
                 return this.StartCurrentMainApp(args);
             });
@@ -41,14 +39,14 @@ namespace Calmezo.Connector
             {
                 throw new MainApplicationExeFileNotFoundException(exeFilePath);
             }
-            string str = "{0}".ToInvariantFormat(new object[] { Process.GetCurrentProcess().Id });
-            string[] values = CmdHelper.ReplaceOrAddValue(args, "/appWatcherPid", str);
+            string appWatcherPid = "{0}".ToInvariantFormat(Process.GetCurrentProcess().Id);
+            string[] values = CmdHelper.ReplaceOrAddValue(args, "/appWatcherPid", appWatcherPid);
             values = CmdHelper.RemoveValue(values, "/mainAppPid");
             string cmdLine = CmdHelper.ToString(values);
             Process proc = Process.Start(exeFilePath, cmdLine);
-            string str4 = Path.GetDirectoryName(exeFilePath).RemoveTrailingChars(new char[] { Path.DirectorySeparatorChar }).RemoveTrailingChars(new char[] { Path.AltDirectorySeparatorChar });
-            string str5 = Program.Default.GetStartDirPath().RemoveTrailingChars(new char[] { Path.DirectorySeparatorChar }).RemoveTrailingChars(new char[] { Path.AltDirectorySeparatorChar });
-            if (str4.InvariantlyEquals(str5))
+            string exeDirPath = Path.GetDirectoryName(exeFilePath).RemoveTrailingChars(Path.DirectorySeparatorChar).RemoveTrailingChars(Path.AltDirectorySeparatorChar);
+            string startDirPath = Program.Default.GetStartDirPath().RemoveTrailingChars(Path.DirectorySeparatorChar).RemoveTrailingChars(Path.AltDirectorySeparatorChar);
+            if (exeDirPath.InvariantlyEquals(startDirPath))
             {
                 return this.WatchApp(proc, args);
             }
@@ -76,7 +74,7 @@ namespace Calmezo.Connector
             {
                 connector.ErrorOccured += (s, e) =>
                 {
-                    Program.Default.Log.Error((object)e.Exception);
+                    Program.Default.Log.Error(e.Exception);
                 };
                 connector.Connect();
                 connector.SendMessage("RestartApplication");
@@ -85,27 +83,27 @@ namespace Calmezo.Connector
 
         private int? TryWatchMainApp(string[] args)
         {
-            int num;
-            string str = CmdHelper.GetValue("/mainAppPid");
-            if (!int.TryParse(str, out num))
+            int mainAppPid;
+            string value = CmdHelper.GetValue("/mainAppPid");
+            if (!int.TryParse(value, out mainAppPid))
             {
                 return null;
             }
             Process process = null;
             try
             {
-                process = Process.GetProcessById(num);
+                process = Process.GetProcessById(mainAppPid);
             }
             catch (Exception e)
             {
-                Program.Default.Log.Info((object)e);
+                Program.Default.Log.Info(e);
                 process = null;
             }
-            if (Check.IsNull<Process>(process) || process.HasExited)
+            if (Check.IsNull(process) || process.HasExited)
             {
                 return null;
             }
-            return new int?(this.WatchApp(process, args));
+            return this.WatchApp(process, args);
         }
 
         private int WatchApp(Process proc, string[] args)
@@ -131,12 +129,12 @@ namespace Calmezo.Connector
                                 {
                                     return;
                                 }
-                                Program.Default.Log.Error((object)e);
+                                Program.Default.Log.Error(e);
                             }
                         }
                         Exception thrownException;
                         this.TryRequestCloseApplication(out thrownException);
-                        thrownException.ForNotNull<Exception>((Action<Exception>)(exc => Program.Default.Log.Error((object)exc)));
+                        thrownException.ForNotNull(exc => Program.Default.Log.Error(exc));
                     }
                 };
                 watcher.ProcessIsRespondingAgain += (sender, eventArgs) => notRespondingCounter = 0;
@@ -152,7 +150,7 @@ namespace Calmezo.Connector
             {
                 return exitCode;
             }
-            Program.Default.Log.Warn((object)"MainApp exited with code '{0}'.".ToInvariantFormat(new object[] { exitCode }));
+            Program.Default.Log.Warn("MainApp exited with code '{0}'.".ToInvariantFormat(exitCode));
             return this.StartNewestMainApp(args);
         }
 
@@ -167,16 +165,16 @@ namespace Calmezo.Connector
         }
         private string GetNewestMainAppExeFilePath()
         {
-            System.Version newestInstalledVersion = new UpdateInstaller().FindNewestInstalledVersion();
-            if (Check.IsNull<System.Version>(newestInstalledVersion))
+            Version newestInstalledVersion = new UpdateInstaller().FindNewestInstalledVersion();
+            if (Check.IsNull(newestInstalledVersion))
             {
-                Program.Default.Log.Warn((object)"No installed version found.");
+                Program.Default.Log.Warn("No installed version found.");
                 return this.GetCurrentMainAppExeFilePath();
             }
             string path = this.GetMainAppExeFilePath(newestInstalledVersion);
             if (string.IsNullOrWhiteSpace(path))
             {
-                Program.Default.Log.Warn((object)"Main app exe file was not found for newest version '{0}'.".ToInvariantFormat(new object[] { newestInstalledVersion }));
+                Program.Default.Log.Warn("Main app exe file was not found for newest version '{0}'.".ToInvariantFormat(newestInstalledVersion));
                 return this.GetCurrentMainAppExeFilePath();
             }
             return path;
@@ -185,46 +183,43 @@ namespace Calmezo.Connector
         private string GetImplicitMainAppExeFilePath()
         {
             string startDirPath = Program.Default.GetStartDirPath();
-            string path = Path.Combine(startDirPath, "CalmezoConnector.exe");
-            return path;
+            return Path.Combine(startDirPath, "CalmezoConnector.exe");
         }
 
         private string GetExplicitMainAppExeFilePath()
         {
-            System.Version currentVersion = Program.Default.FindCurrentVersion();
-            if (Check.IsNull<System.Version>(currentVersion))
+            Version currentVersion = Program.Default.FindCurrentVersion();
+            if (Check.IsNull(currentVersion))
             {
                 return null;
             }
             return this.GetMainAppExeFilePath(currentVersion);
         }
 
-        private string GetMainAppExeFilePath(System.Version version)
+        private string GetMainAppExeFilePath(Version version)
         {
-            Check.ThrowIfArgIsNull<System.Version>(version, "version");
+            Check.ThrowIfArgIsNull(version, "version");
             string applicationRootDirectory = Program.Default.GetApplicationRootDirectory();
             if (string.IsNullOrWhiteSpace(applicationRootDirectory))
             {
                 return null;
             }
-            string basePath = "{0}{1}".ToInvariantFormat(new object[] { "v_", version });
+            string basePath = "{0}{1}".ToInvariantFormat(UpdatePackageInstaller.VersionDirPrefix, version);
             string path = Path.Combine(applicationRootDirectory, basePath);
-            string str4 = Path.Combine(path, "CalmezoConnector.exe");
-            return str4;
+            return Path.Combine(path, "CalmezoConnector.exe");
         }
 
-        private string GetAppWatcherExeFilePath(System.Version version)
+        private string GetAppWatcherExeFilePath(Version version)
         {
-            Check.ThrowIfArgIsNull<System.Version>(version, "version");
+            Check.ThrowIfArgIsNull(version, "version");
             string applicationRootDirectory = Program.Default.GetApplicationRootDirectory();
             if (string.IsNullOrWhiteSpace(applicationRootDirectory))
             {
                 return null;
             }
-            string basePath = "{0}{1}".ToInvariantFormat(new object[] { "v_", version });
+            string basePath = "{0}{1}".ToInvariantFormat(UpdatePackageInstaller.VersionDirPrefix, version);
             string path = Path.Combine(applicationRootDirectory, basePath);
-            string str4 = Path.Combine(path, "TormeDor.exe");
-            return str4;
+            return Path.Combine(path, "TormeDor.exe");
         }
     }
 }
