@@ -3,21 +3,19 @@ namespace Calmezo.Connector
     using global::log4net;
     using Calmezo.Connector.AutoUpdate;
     using Calmezo.Connector.IO;
-    using Calmezo.Connector.log4net.RestRollbar;
     using Calmezo.Connector.RestRollbar;
     using System;
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
     using System.Reflection;
-    using System.Runtime.CompilerServices;
     using System.Threading.Tasks;
 
     internal class Program
     {
         public ILog Log
         {
-            get{ return LogManager.GetLogger(base.GetType());}
+            get{ return LogManager.GetLogger(GetType());}
         }
 
         public static int Main(string[] args)
@@ -27,14 +25,13 @@ namespace Calmezo.Connector
                 Debugger.Launch();
             }
             InitializeLoging();
-            int num = Default.Run(args);
-            return num;
+            return Default.Run(args);
         }
 
         public Version FindCurrentVersion()
         {
-            AssemblyFileVersionAttribute attribute = base.GetType().Assembly.GetCustomAttributes(false).OfType<AssemblyFileVersionAttribute>().FirstOrDefault<AssemblyFileVersionAttribute>();
-            if (Check.IsNull<AssemblyFileVersionAttribute>(attribute))
+            AssemblyFileVersionAttribute attribute = GetType().Assembly.GetCustomAttributes(false).OfType<AssemblyFileVersionAttribute>().FirstOrDefault();
+            if (Check.IsNull(attribute))
             {
                 return null;
             }
@@ -46,13 +43,12 @@ namespace Calmezo.Connector
         public string GetStartDirPath()
         {
             Assembly entryAssembly = Assembly.GetEntryAssembly();
-            if (Check.IsNull<Assembly>(entryAssembly))
+            if (Check.IsNull(entryAssembly))
             {
                 return null;
             }
             string location = entryAssembly.Location;
-            string directoryName = Path.GetDirectoryName(location);
-            return directoryName;
+            return Path.GetDirectoryName(location);
         }
 
         /// <summary>
@@ -65,7 +61,6 @@ namespace Calmezo.Connector
 
         private static void InitializeLoging()
         {
-            Type type = typeof(RestRollbarAppender);
             RestRollbarClient.InitDefaults("YOUR_ROLLBAR_ACCESS_TOKEN", null);
             global::log4net.Config.XmlConfigurator.Configure();
         }
@@ -76,9 +71,7 @@ namespace Calmezo.Connector
             {
                 autoUpdate.Installer.DownloadDirectoryPath = IOHelper.GetTempPath("Calmezo.Connector", "Download");
                 Task.Run(() => autoUpdate.FeedDownloader.RequestCheckForUpdate());
-                Task<int> task = this.WatchOrStartMainApp(args);
-                int result = task.Result;
-                return result;
+                return this.WatchOrStartMainApp(args).Result;
             }
         }
 
