@@ -178,7 +178,7 @@ namespace Calmezo.Connector.AutoUpdate
 
 
 
-        private Task DownloadAndInstallAsync(string sourceUrl)
+        private Task DownloadAndInstallAsync(string version)
         {
             var cancelSource = new CancellationTokenSource();
             var ctoken = cancelSource.Token;

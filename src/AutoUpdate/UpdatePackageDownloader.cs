@@ -70,9 +70,9 @@ namespace Calmezo.Connector.AutoUpdate
 
 		protected virtual void OnDownloadProgressChanged(DownloadProgressChangedEventArgs args)
 		{
-			var req = DownloadProgressChanged;
-			if (req.IsNotNull())
-				req(this, args);
+			var eh = DownloadProgressChanged;
+			if (eh.IsNotNull())
+				eh(this, args);
 		}
 
 		private string DownloadCore(string version, CancellationToken cancelToken)
@@ -121,9 +121,9 @@ namespace Calmezo.Connector.AutoUpdate
 			OnDownloadProgressChanged(e);
 		}
 
-		private string PrepareTargetFilePath(string sourceUrl)
+		private string PrepareTargetFilePath(string version)
 		{
-			string fileName = System.IO.Path.GetFileName(sourceUrl);
+			string fileName = System.IO.Path.GetFileName(version);
 			if (string.IsNullOrWhiteSpace(fileName))
 			{
 				fileName = "UpdatePackage.zip";
