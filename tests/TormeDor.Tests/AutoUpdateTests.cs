@@ -7,7 +7,7 @@ using Xunit;
 namespace Calmezo.Connector.Tests
 {
     /// <summary>
-    /// Job 5: keeping the installation up to date from the update platform.
+    /// Keeping the installation up to date from the update platform.
     /// </summary>
     public class AutoUpdateTests
     {

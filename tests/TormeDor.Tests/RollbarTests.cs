@@ -3,7 +3,7 @@ using Xunit;
 namespace Calmezo.Connector.Tests
 {
     /// <summary>
-    /// Job 6: errors logged by the watcher reach Rollbar's item API through the configured appender.
+    /// Errors logged by the watcher reach Rollbar's item API through the configured appender.
     /// </summary>
     public class RollbarTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace Calmezo.Connector.Tests
 {
     /// <summary>
-    /// Jobs 1 to 4: TormeDor.exe run under Mono in a temporary install root with the stand-in main application.
+    /// Starting, watching and restarting the main application: TormeDor.exe run under Mono in a temporary install root with the stand-in main application.
     /// </summary>
     public class WatcherTests
     {
